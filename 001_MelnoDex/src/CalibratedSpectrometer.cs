@@ -43,7 +43,7 @@ namespace MelnoDex
 		};
 
 		/// <summary>Default serialization version for GetCalibrationData()</summary>
-		protected const UInt16 serializationDefaultVersion = 0x0201;
+		protected const UInt16 serializationDefaultVersion = 0x0205;
 
 		/// <summary>True if RestoreFactoryCalibration() is supported</summary>
 		protected bool canRestoreFactoryCalibration;

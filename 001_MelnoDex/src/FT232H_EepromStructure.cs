@@ -1,4 +1,5 @@
 using System;
+using FT232H_CBUS = MelnoDex.FtdiInterface.FT_232H_CBUS_Options;
 
 namespace MelnoDex
 {

@@ -26,6 +26,17 @@ namespace MelnoDex
         const byte CHAR_LF = 0x0A;
         const byte CHAR_CR = 0x0D;
         const byte CHAR_ESCAPE = 0x12;
+        // Vendor request numbers of the bridge chip
+        const byte FTDI_SIO_RESET = 0;
+        const byte FTDI_SIO_SET_FLOW_CTRL = 2;
+        const byte FTDI_SIO_SET_BAUD_RATE = 3;
+        const byte FTDI_SIO_SET_DATA = 4;
+        const byte FTDI_SIO_SET_LATENCY_TIMER = 9;
+        const byte FTDI_SIO_READ_EEPROM = 0x90;
+        const byte FTDI_SIO_WRITE_EEPROM = 0x91;
+        const byte FTDI_SIO_ERASE_EEPROM = 0x92;
+        // Value of FTDI_SIO_RESET that resets the serial engine
+        const UInt16 FTDI_SIO_RESET_SIO = 0;
         private byte readPipe = 0x81;
         private byte writePipe = 0x02;
         private int packetSize = 64;

@@ -190,7 +190,7 @@ public class SpectrometerWrapper : ISpectrometer {
     public float[] GetData() {
         try {
             // Returns null on failure, so callers must check for null before reading the array.
-            return spectr.GetData();
+            return spectr.GetSpectrum();
         } catch (Exception ex) {
             lastErrorMessage = ex.Message;
             return null;
