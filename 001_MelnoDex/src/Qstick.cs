@@ -1356,11 +1356,11 @@ namespace MelnoDex
 				int frameCount = buffer[1] + 1;
 				byte[] data = new byte[frameCount * 60];
 				Array.Copy(buffer, 4, data, 0, 60);
-				// All remaining frames are read in one call into a buffer that is reused while its
-				// size stays the same. The usb lock keeps that buffer to one caller at a time.
+				// All remaining frames, if any, are read in one call into a buffer that is reused
+				// while its size stays the same. The usb lock keeps that buffer to one caller at a time.
 				int n = (frameCount - 1) * frameSize;
 				if (readDataBuffer.Length != n) readDataBuffer = new byte[n];
-				ReceiveFrame(Command, readDataBuffer);
+				if (n > 0) ReceiveFrame(Command, readDataBuffer);
 				for (int i = 1; i < frameCount; i++)
 				{
 					int k = (i - 1) * frameSize;
