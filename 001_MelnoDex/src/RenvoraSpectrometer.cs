@@ -743,7 +743,7 @@ namespace MelnoDex
                 // local counter.
                 if (versioncode >= MinFirmwareBufferingProtocol)
                     lock (ftdi)
-                        returnVar = ReadInteger("RE?");
+                        returnVar = ReadInteger("RE");
                 else
                     lock (remainingExposuresLock)
                         returnVar = remainingExposures;
