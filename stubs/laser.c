@@ -91,11 +91,7 @@ static void execute(laser_t *l, char *line, emit_fn emit, void *context)
 #define IS(name) (strcmp(line, name) == 0)
 	if (IS("BYE")) return;
 	if (IS("SYNCHRONIZE") && !query && !value) { }
-	else if (IS("INIT") && !query)
-	{
-		if (atof(l->version) < 2.05) strcpy(reply, "6");
-		else l->enabled = 0;
-	}
+	else if (IS("INIT") && !query) { if (atof(l->version) < 2.05) strcpy(reply, "6"); }
 	else if (query && IS("DM")) strcpy(reply, "0 RENVORA LASERSYSTEME");
 	else if (query && IS("DS")) strcpy(reply, "0 532100123");
 	else if (query && IS("DT")) strcpy(reply, "0 NovaPro 532-100");
