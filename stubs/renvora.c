@@ -32,7 +32,7 @@ struct renvora
 	size_t received;
 	uint8_t block[PAGE_SIZE];
 	/* acquisition: remaining single exposures (-1 without end), the next one ends at next_end */
-	int running, remaining, ready, dropped;
+	int running, remaining, dropped;
 	double boot_time, next_end;
 	int buffered;
 	uint16_t *spectra[BUFFERED];
@@ -66,7 +66,7 @@ void renvora_reset(renvora_t *r, const char *version)
 	r->trigger_config = 0;
 	r->trigger_enabled = 0;
 	r->receiving_page = -1;
-	r->running = r->ready = r->buffered = r->dropped = 0;
+	r->running = r->buffered = r->dropped = 0;
 }
 
 static uint32_t ticks_at(const renvora_t *r, double time)
@@ -229,13 +229,13 @@ static void execute(renvora_t *r, char *line, emit_fn emit, void *context)
 	else if (IS("BDR") && value) { }
 	else if (IS("RES") || IS("RST") || (IS("RSTX") && r->version >= 0x010501) || IS("CL"))
 	{
-		r->running = r->ready = r->buffered = 0;
+		r->running = r->buffered = 0;
 		r->receiving_page = -1;
 	}
 	else if (IS("SRES")) renvora_reset(r, r->version_text);
 	else if (IS("BYE")) { }
 	else if (IS("UPDT") && value) { if (number == 0) strcpy(reply, "4"); }
-	else if (IS("ST") && !buffering) { start(r, 1); r->ready = 0; }
+	else if (IS("ST") && !buffering) start(r, 1);
 	else if (IS("S") && query && !buffering)
 	{
 		if (r->running && r->trigger_enabled) INT_REPLY(1);
