@@ -676,7 +676,7 @@ namespace MelnoDex
 					// No dark spectrum available
 					return;
 
-				float[] darkdata = DarkSpectrum(ExposureTime);
+				float[] darkdata = DarkSpectrum(spdata.ExposureTime);
 
 				// Perform checks
 				if (darkdata.Length != numRealPixels)
@@ -1275,7 +1275,7 @@ namespace MelnoDex
 				else
 					length += numRealPixels * 4;
 			}
-			length += darkSpecTimes.Length * numRealPixels * 2;
+			length += Math.Min(darkSpecTimes.Length, 16) * numRealPixels * 2;
 			if ((Version & 0x0004) != 0 && userData != null)
 				length += userData.Length;
 
@@ -1368,7 +1368,7 @@ namespace MelnoDex
 			if (darkSpec.Length != darkSpecTimes.Length * numRealPixels)
 				throw new Exception("Internal error: darkSpec has incorrect length.");
 
-			for (int n = 0; n < darkSpecTimes.Length; n++)
+			for (int n = 0; n < ci.DarkSpecNumSpectra; n++)
 			{
 				for (int i = 0; i < numRealPixels; i++)
 				{

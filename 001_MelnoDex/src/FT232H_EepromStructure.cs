@@ -66,9 +66,7 @@ namespace MelnoDex
             MaxPower = (UInt16)(2 * (byte)(dataRead[0x04] >> 8));
             // Counts as self-powered only when bits 0x40 and 0x80 of the low byte are both set.
             SelfPowered = (((byte)(dataRead[0x04] & 0x00FF) & 0x40) == 0x40 && ((byte)(dataRead[0x04] & 0x00FF) & 0x80) == 0x80);
-            // True only when the low byte is exactly 0x20, so 0xA0 (bit 0x80 plus wakeup) reads as
-            // false.
-            RemoteWakeup = ((byte)dataRead[0x04] == 0x20);
+            RemoteWakeup = ((byte)dataRead[0x04] & 0x20) == 0x20;
             IOPullDown = (dataRead[0x05] & 0x0004) > 0;
             SerialNumEnabled = (dataRead[0x05] & 0x0008) > 0;
 
@@ -180,11 +178,11 @@ namespace MelnoDex
             {
                 throw new InvalidOperationException("EEPROM data was not read successfully before.");
             }
-            // The 48-character limit keeps all three descriptors inside the string area before the
-            // checksum word.
-            if (Manufacturer.Length + Description.Length + SerialNumber.Length > 48)
+            // The 44-character limit keeps all three descriptors, one header word each, inside the
+            // string area from word 80 up to the checksum word.
+            if (Manufacturer.Length + Description.Length + SerialNumber.Length > 44)
             {
-                throw new ArgumentException("The combined length of the Manufacturer, Description and Serial Number strings must not exceed 48.");
+                throw new ArgumentException("The combined length of the Manufacturer, Description and Serial Number strings must not exceed 44.");
             }
             if (MaxPower > 500)
             {

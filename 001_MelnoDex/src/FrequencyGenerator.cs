@@ -16,10 +16,9 @@ namespace MelnoDex
         /// <summary>
         /// Indicates if a waveform form is available for SignalGenerator control (no checking)
         /// </summary>
-        public virtual bool WaveformAvailable(ModulationModes mode) {
-            // The cast value of mode is the index. A value outside 0..(number of Waveforms values
-            // - 1) throws IndexOutOfRangeException.
-            return waveformAvailable[(int)mode];
+        public virtual bool WaveformAvailable(Waveforms waveform) {
+            // The cast value of the waveform is the index.
+            return waveformAvailable[(int)waveform];
         }
 
         /// <summary>

@@ -778,7 +778,7 @@ namespace MelnoDex
 						{
 							// With device averaging, one exposure arrives as 16-bit values and
 							// averaged data as 32-bit sums.
-							byte[] data = ReadData(averaging == 1 ? CommandCodes.Get16BitSpectrum : CommandCodes.Get32BitSpectrum, 0);
+							byte[] data = ReadData(threadAveraging == 1 ? CommandCodes.Get16BitSpectrum : CommandCodes.Get32BitSpectrum, 0);
 							if (threadAveraging == 1)
 							{
 								for (int i = 0; i < threadNumValues; i++)
@@ -978,8 +978,8 @@ namespace MelnoDex
 		protected void WriteCalibrPages(byte[] bytedata, int StartPage)
 		{
 			// 63 pages from the factory start page 0 end below the user start page 64. The limit
-			// is 63*4095 = 257985 bytes.
-			if (bytedata.Length > CalibrMaxPages * CalibrPageSizeMinusOne) throw new DeviceMemoryFullException("Calibration data is too large for device memory.");
+			// is 63*4095 = 257985 bytes, less the 4-byte length on the first page.
+			if (bytedata.Length + 4 > CalibrMaxPages * CalibrPageSizeMinusOne) throw new DeviceMemoryFullException("Calibration data is too large for device memory.");
 			byte[] pagedata = new byte[CalibrPageSize];
 			int pagecount = 0;
 			byte[] x = BitConverter.GetBytes(bytedata.Length);

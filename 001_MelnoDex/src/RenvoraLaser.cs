@@ -663,8 +663,6 @@ namespace MelnoDex
 			{
 				string text = "";
 				// Each set bit adds a phrase followed by ", " and the last two characters are cut.
-				// For the 0x80 entry, which ends in "," only, this cut also removes the last
-				// character of the internal error text.
 				UInt16 ErrorCode = (UInt16)ReadInt("E");
 				if ((ErrorCode & 0x0001) == 0x0001) { text += "laser head temperature too high, "; }
 				if ((ErrorCode & 0x0002) == 0x0002) { text += "laser head temperature too low, "; }
@@ -673,7 +671,7 @@ namespace MelnoDex
 				if ((ErrorCode & 0x0010) == 0x0010) { text += "laser driver temperature too high, "; }
 				if ((ErrorCode & 0x0020) == 0x0020) { text += "TEC controller temperature too high, "; }
 				if ((ErrorCode & 0x0040) == 0x0040) { text += "laser current too high, "; }
-				if ((ErrorCode & 0x0080) == 0x0080) { text += "fatal internal error " + ReadString("IE") + ","; }
+				if ((ErrorCode & 0x0080) == 0x0080) { text += "fatal internal error " + ReadString("IE") + ", "; }
 				if (text == "") { return ""; }
 				return text.Substring(0, text.Length - 2);
 			}

@@ -1109,8 +1109,8 @@ namespace MelnoDex
         private void WriteCalibrPages(byte[] bytedata, int StartPage)
         {
             // 63 pages keep factory data (pages 0..62) below the user area starting at page 64, so
-            // the two areas never overlap.
-            if (bytedata.Length > (CalibrMaxPages * (CalibrPageSize - 1)))
+            // the two areas never overlap. The first page also holds the 4-byte length.
+            if (bytedata.Length + 4 > (CalibrMaxPages * (CalibrPageSize - 1)))
                 throw new DeviceMemoryFullException("Calibration data is too large for device memory.");
 
             // split calibration data into 1023-byte blocks with checksum in byte (CalibrPageSize - 1)

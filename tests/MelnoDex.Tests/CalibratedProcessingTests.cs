@@ -75,9 +75,13 @@ namespace MelnoDex.Tests
 			Assert.Throws<ArgumentException>(() => spec.DarkSetValues(new float[] { 0.2f, 0.1f }, dark));
 			Assert.Throws<ArgumentException>(() => spec.DarkSetValues(new float[] { 0.1f }, dark));
 
+			// The dark spectrum follows the spectrum's exposure time, not the setting when it is fetched
 			spec.ExposureTime = 0.1f;
 			spec.ProcessingSteps = Offset | SpectrometerProcessing.SubtractDark;
-			SpectrumData data = TestSetup.TakeSpectrum(spec);
+			spec.StartExposure();
+			TestSetup.WaitFor(() => spec.AvailableSpectra > 0);
+			spec.ExposureTime = 0.2f;
+			SpectrumData data = spec.GetSpectrumData();
 			Assert.True((data.AppliedProcessingSteps & SpectrometerProcessing.SubtractDark) != 0);
 			Assert.InRange(TestSetup.Mean(data.Spectrum, 1900, 2300), -1040, -940);
 		}
@@ -145,9 +149,15 @@ namespace MelnoDex.Tests
 		[Fact]
 		public void CalibrationRoundTripsThroughFileAndUserFolder()
 		{
-			float[,] dark = new float[1, 2500];
-			for (int i = 0; i < 2500; i++) dark[0, i] = i % 7;
-			spec.DarkSetValues(new float[] { 0.5f }, dark);
+			// 17 dark spectra: the file keeps the first 16
+			float[,] dark = new float[17, 2500];
+			float[] times = new float[17];
+			for (int n = 0; n < 17; n++)
+			{
+				times[n] = 0.1f * (n + 1);
+				for (int i = 0; i < 2500; i++) dark[n, i] = i % 7;
+			}
+			spec.DarkSetValues(times, dark);
 			spec.WavelengthCoefficients = new double[] { 400, 0.2, 1e-6, 0 };
 			spec.NonlinearityCoefficients = new float[] { 1f, 2e-6f, 0f, 0f };
 			spec.UserData = new byte[] { 1, 2, 3 };
@@ -163,7 +173,7 @@ namespace MelnoDex.Tests
 				Assert.Equal(new double[] { 400, 0.2, 1e-6, 0 }, other.WavelengthCoefficients);
 				Assert.Equal(2e-6f, other.NonlinearityCoefficients[1]);
 				Assert.Equal(new byte[] { 1, 2, 3 }, other.UserData);
-				Assert.Equal(new float[] { 0.5f }, other.DarkSpecTimes);
+				Assert.Equal(16, other.DarkSpecTimes.Length);
 				Assert.Equal(5f, other.DarkSpectrum(0.5f)[12]);
 
 				// The user folder: the file name follows model and serial number

@@ -49,6 +49,7 @@ namespace MelnoDex.Tests
 
 		class TestFrequencyGenerator : FrequencyGenerator
 		{
+			public TestFrequencyGenerator() { waveformAvailable[(int)Waveforms.Triangle] = true; }
 			public override float Frequency { get; set; }
 			public override float Voltage { get; set; }
 			public override float OffsetVoltage { get; set; }
@@ -124,9 +125,11 @@ namespace MelnoDex.Tests
 		}
 
 		[Fact]
-		public void FrequencyGeneratorDutyCycleIsFixed()
+		public void FrequencyGeneratorWaveformsAndFixedDutyCycle()
 		{
 			TestFrequencyGenerator generator = new TestFrequencyGenerator();
+			Assert.True(generator.WaveformAvailable(Waveforms.Triangle));
+			Assert.False(generator.WaveformAvailable(Waveforms.Sine));
 			generator.DutyCycle = 0.5f;
 			Assert.Equal(0.5f, generator.DutyCycle);
 			Assert.Throws<NotImplementedException>(() => generator.DutyCycle = 0.6f);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using MelnoDex;
 using Xunit;
 
@@ -41,7 +42,7 @@ namespace MelnoDex.Tests
 			Assert.Equal("ID0203", spec.ModelID);
 			Assert.Equal("1.4.5", spec.SoftwareVersion);
 			Assert.Equal(2048, spec.PixelCount);
-			spec.ExposureTime = 0.01f;
+			spec.ExposureTime = 0.25f;
 			Assert.Throws<ArgumentOutOfRangeException>(() => spec.ExposureTime = 61f);
 			Assert.Throws<ArgumentOutOfRangeException>(() => spec.Averaging = 0);
 
@@ -49,12 +50,15 @@ namespace MelnoDex.Tests
 			Assert.Equal(2048, single.Spectrum.Length);
 			Assert.Equal(1, single.Averaging);
 
-			// Averaged on the device, read as 32-bit sums
+			// A running exposure keeps the averaging it started with
+			spec.StartExposure();
 			spec.Averaging = 4;
-			spec.ProcessingSteps = SpectrometerProcessing.AdjustOffset;
-			SpectrumData averaged = TestSetup.TakeSpectrum(spec);
-			Assert.Equal(4, averaged.Averaging);
-			Assert.InRange(TestSetup.Mean(averaged.Spectrum, 0, 200), -20, 20);
+			TestSetup.WaitFor(() => spec.AvailableSpectra > 0 || spec.Status == SpectrometerStatus.Error);
+			SpectrumData started = spec.GetSpectrumData();
+			Assert.Equal(1, started.Averaging);
+			int peak = Array.IndexOf(single.Spectrum, single.Spectrum.Max());
+			Assert.InRange(Array.IndexOf(started.Spectrum, started.Spectrum.Max()), peak - 3, peak + 3);
+			Assert.InRange(started.Spectrum.Max() / single.Spectrum.Max(), 0.9, 1.1);
 		}
 
 		[Fact]

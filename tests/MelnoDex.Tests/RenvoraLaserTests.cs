@@ -89,6 +89,15 @@ namespace MelnoDex.Tests
 			Assert.Throws<ArgumentException>(() => laser.ModulationMode = ModulationModes.ExternalAnalog);
 		}
 
+		/// <summary>
+		/// A laser that reports a fatal internal error, which the stand-in firmware never does.
+		/// </summary>
+		class FailedLaser : RenvoraLaser
+		{
+			public FailedLaser() : base("FT7A3K9Q", "NovaPro") { }
+			public override string ReadString(string command) => command == "E" ? "0x0081" : command == "IE" ? "E17" : base.ReadString(command);
+		}
+
 		[Fact]
 		public void TemperatureControlAndErrors()
 		{
@@ -120,6 +129,7 @@ namespace MelnoDex.Tests
 			OpenLaser();
 			Assert.False(laser.CanSetTargetTemperature);
 			Assert.Throws<InvalidOperationException>(() => laser.TargetTemperature = 35f);
+			Assert.Equal("laser head temperature too high, fatal internal error E17", new FailedLaser().OperationErrorString);
 		}
 
 		[Fact]

@@ -152,7 +152,15 @@ namespace MelnoDex.Tests
 			spec.WavelengthCoefficients = new double[] { 210, 0.4, 0, 0 };
 			spec.UserData = new byte[] { 5, 6 };
 			spec.SaveUserCalibration();
-			spec.UserData = new byte[65000];
+
+			// Data 2 bytes short of the 63 pages of 1023 bytes: with the 4-byte length it does not
+			// fit, and the saved calibration stays. Without sensitivity data the file has the
+			// device's size.
+			spec.SensitivityCalibration = null;
+			string file = Path.GetTempFileName();
+			spec.SaveUserCalibrationToFile(file);
+			spec.UserData = new byte[63 * 1023 - 2 - (new FileInfo(file).Length - 2)];
+			File.Delete(file);
 			Assert.Throws<DeviceMemoryFullException>(() => spec.SaveUserCalibration());
 
 			spec.Close();
@@ -261,6 +269,7 @@ namespace MelnoDex.Tests
 				Assert.Equal("QM00099", eeprom.SerialNumber);
 				eeprom.Description = "Qmini2";
 				eeprom.MaxPower = 200;
+				eeprom.RemoteWakeup = true;
 				bridge.WriteEeprom(eeprom);
 
 				FT232H_EepromStructure again = new FT232H_EepromStructure();
@@ -268,6 +277,12 @@ namespace MelnoDex.Tests
 				Assert.True(again.DataValid);
 				Assert.Equal("Qmini2", again.Description);
 				Assert.Equal(200, again.MaxPower);
+				Assert.True(again.RemoteWakeup);
+
+				// 45 characters would reach the checksum word
+				eeprom.Description = new string('Q', 45 - eeprom.Manufacturer.Length - eeprom.SerialNumber.Length);
+				Assert.Throws<ArgumentException>(() => bridge.WriteEeprom(eeprom));
+				eeprom.Description = "Qmini2";
 
 				// An erased image (all words 0xFFFF) has no string descriptors to read
 				bridge.EraseEeprom();
