@@ -58,7 +58,7 @@ typedef struct
 } device_t;
 
 static device_t devices[NUM_DEVICES] = {
-	{ "qstick", "RGB Lasersystems", "Qstick spectrometer", "12345", "{061C8487-23FF-439F-9771-62B45BB64B39}", 0x276E, 0x90CD },
+	{ "qstick", "Example Instruments Ltd", "Qstick spectrometer", "12345", "{061C8487-23FF-439F-9771-62B45BB64B39}", 0x276E, 0x90CD },
 	{ "renvora", "RENVORA Selbetor", "Qmini", "QM00099", "{967B3969-AF03-4e3d-A44E-F9A066A71DC6}", 0x0403, 0x90CE },
 	{ "laser", "RENVORA", "NovaPro 532-100", "FT7A3K9Q", NULL, 0x0403, 0x6014 },
 };
@@ -654,7 +654,7 @@ int FT_SetBaudRate(void *handle, uint32_t baud)
 int FT_SetDataCharacteristics(void *handle, uint8_t bits, uint8_t stop, uint8_t parity)
 {
 	LOCKED();
-	UNLOCK_RETURN(bits != 7 && bits != 8 ? FT_INVALID_PARAMETER : ft_check(handle));
+	UNLOCK_RETURN(ft_check(handle));
 }
 
 int FT_SetFlowControl(void *handle, uint16_t flow, uint8_t xon, uint8_t xoff)
@@ -672,7 +672,7 @@ int FT_SetUSBParameters(void *handle, uint32_t in_size, uint32_t out_size)
 int FT_SetLatencyTimer(void *handle, uint8_t timer)
 {
 	LOCKED();
-	UNLOCK_RETURN(timer < 2 ? FT_INVALID_PARAMETER : ft_check(handle));
+	UNLOCK_RETURN(ft_check(handle));
 }
 
 int FT_SetChars(void *handle, uint8_t event_char, uint8_t event_enabled, uint8_t error_char, uint8_t error_enabled)

@@ -143,7 +143,6 @@ static void execute(laser_t *l, char *line, emit_fn emit, void *context)
 		snprintf(reply, sizeof(reply), "0 0x%02X", status);
 	}
 	else if (query && IS("E")) snprintf(reply, sizeof(reply), "0 0x%04X", error_codes(l));
-	else if (query && IS("IE")) strcpy(reply, "0 0");
 	else if (query && IS("R"))
 	{
 		int minutes = (int)(l->operating_seconds / 60);

@@ -19,10 +19,12 @@
 #define NUM_SETTINGS 14
 #define SETTINGS_PASSCODE 0x67cf
 #define STEP_ADJUST_OFFSET 0x0001
+/* the steps the driver assumes after power-up: offset, nonlinearity, dark, exposure time */
+#define DEFAULT_STEPS 0x004B
 
 enum
 {
-	ERR_UNKNOWN_COMMAND = 1, ERR_INVALID_PARAMETER = 2, ERR_NOT_SUPPORTED = 4, ERR_CODE_INVALID = 5
+	ERR_UNKNOWN_COMMAND = 1, ERR_INVALID_PARAMETER = 2, ERR_CODE_INVALID = 5
 };
 
 struct qstick
@@ -65,7 +67,7 @@ qstick_t *qstick_create(void)
 
 void qstick_reset(qstick_t *q, const char *version, int model)
 {
-	snprintf(q->version_text, sizeof(q->version_text), "%s", version);
+	if (version != q->version_text) snprintf(q->version_text, sizeof(q->version_text), "%s", version);
 	q->version = version_code(version);
 	q->model = model;
 	q->detector = (detector_t){ .num_values = 2080, .first_dark = 4, .num_dark = 12,
@@ -78,7 +80,7 @@ void qstick_reset(qstick_t *q, const char *version, int model)
 	q->averaging = 1;
 	/* firmware before 1.3.0 has no averaging of its own */
 	q->max_averaging = q->version >= 0x010300 ? 10000 : 1;
-	q->processing = 0;
+	q->processing = DEFAULT_STEPS;
 	q->port_config = 0;
 	q->num_ports = 4;
 	q->debug_value = 0;
@@ -216,7 +218,6 @@ static void execute(qstick_t *q, int command, int param, const uint8_t *data, qu
 		snprintf(text, sizeof(text), "ID%04d", q->model);
 		send_text(out, command, text);
 		break;
-	case 0x03: send_text(out, command, "12345"); break; /* GetSerialNo */
 	case 0x10: /* Reset */
 	case 0x16: /* CancelExposure */
 		q->exposing = 0;
@@ -259,7 +260,6 @@ static void execute(qstick_t *q, int command, int param, const uint8_t *data, qu
 		q->averaging = param;
 		send_frames(out, command, NULL, 0);
 		break;
-	case 0x35: send_int(out, command, q->averaging); break;
 	case 0x40: q->port_config = param; send_frames(out, command, NULL, 0); break;
 	case 0x41: send_int(out, command, q->port_config); break;
 	case 0x49: send_int(out, command, q->num_ports); break;
@@ -298,7 +298,6 @@ static void execute(qstick_t *q, int command, int param, const uint8_t *data, qu
 		else send_frames(out, command, q->pages[param], PAGE_SIZE);
 		break;
 	case 0x90: /* GetSampleTemperature, in 0.02 K */
-		if (q->model != 6202 && q->model != 6205) { send_error(out, command, ERR_NOT_SUPPORTED); break; }
 		send_int(out, command, (int)((21.5 + 0.1 * random_normal() + 273.15) / 0.02));
 		break;
 	case 0xF2: /* StartFirmwareUpdate: the device restarts after the update */

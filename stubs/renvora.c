@@ -24,7 +24,6 @@ struct renvora
 	int version;
 	detector_t detector;
 	int exposure_us, min_exposure_us, max_exposure_us, processing, pins, trigger_config, trigger_enabled;
-	int clock_frequency;
 	uint8_t pages[NUM_PAGES][PAGE_SIZE];
 	uint8_t i2c_memory[256], i2c_pointer;
 	/* binary block of a CDW command still to come */
@@ -52,7 +51,7 @@ renvora_t *renvora_create(void)
 void renvora_reset(renvora_t *r, const char *version)
 {
 	int major = 0, minor = 0, build = 0;
-	snprintf(r->version_text, sizeof(r->version_text), "%s", version);
+	if (version != r->version_text) snprintf(r->version_text, sizeof(r->version_text), "%s", version);
 	sscanf(version, "%d.%d.%d", &major, &minor, &build);
 	r->version = (major << 16) + (minor << 8) + build;
 	r->detector = (detector_t){ .num_values = 2560, .first_dark = 1, .num_dark = 8,
@@ -273,7 +272,7 @@ static void execute(renvora_t *r, char *line, emit_fn emit, void *context)
 	}
 	else if (IS("IT") && value) i2c_transfer(r, value, reply, sizeof(reply));
 	else if (IS("IS") && value) strcpy(reply, strtol(value, NULL, 16) >> 1 == I2C_ADDRESS ? "0" : "E");
-	else if (IS("IM") && value) { if (number <= 0) strcpy(reply, "3"); else r->clock_frequency = number; }
+	else if (IS("IM") && value) { if (number <= 0) strcpy(reply, "3"); }
 	else strcpy(reply, "1");
 #undef IS
 #undef INT_REPLY

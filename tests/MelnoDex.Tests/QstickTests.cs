@@ -114,6 +114,7 @@ namespace MelnoDex.Tests
 		{
 			StandIns.Attach("qstick", "5.0.0", "203");
 			OpenQstick();
+			Assert.Equal(spec.PixelCount, TestSetup.TakeSpectrum(spec).Spectrum.Length);
 			spec.ProcessingSteps = SpectrometerProcessing.AdjustOffset;
 			SpectrumData processed = TestSetup.TakeSpectrum(spec);
 			Assert.Equal(SpectrometerProcessing.AdjustOffset, processed.AppliedProcessingSteps);

@@ -180,6 +180,9 @@ namespace MelnoDex.Tests
 			spec.Reset();
 			spec.DeviceReset();
 			Assert.Equal(0.02f, spec.ExposureTime);
+			spec.Close();
+			spec.Open();
+			Assert.Equal(2560, TestSetup.TakeSpectrum(spec).Spectrum.Length);
 			spec.StartIspBootloader(77);
 			Assert.False(spec.IsOpen);
 			spec.OpenForDebug();
