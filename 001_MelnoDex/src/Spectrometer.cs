@@ -216,7 +216,10 @@ namespace MelnoDex
 		/// <summary>
 		/// Gets the states of the I/O pins as a bit mask.
 		/// </summary>
-		public abstract int IOPins { get; }
+		public virtual int IOPins
+		{
+			get { return 0; }
+		}
 		#endregion
 
 		#region External trigger

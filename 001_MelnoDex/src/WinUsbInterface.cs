@@ -179,15 +179,12 @@ namespace MelnoDex
 			}
 			if (!Win32.WinUsb_Initialize(fileHandle, out interfaceHandle))
 			{
-				Win32.CloseHandle(fileHandle);
 				throw new DeviceCommunicationException("Cannot initialize WinUSB.");
 			}
 			UInt32 to = (uint)timeout;
 			if (!Win32.WinUsb_SetPipePolicy(interfaceHandle, writePipe, Win32.PIPE_TRANSFER_TIMEOUT, 4, ref to) ||
 				!Win32.WinUsb_SetPipePolicy(interfaceHandle, readPipe, Win32.PIPE_TRANSFER_TIMEOUT, 4, ref to))
 			{
-				Win32.WinUsb_Free(interfaceHandle);
-				Win32.CloseHandle(fileHandle);
 				throw new DeviceCommunicationException("Cannot set USB timeout.");
 			}
 			isOpen = true;

@@ -12,16 +12,18 @@ namespace MelnoDex.Tests
 	public class CalibratedProcessingTests : IDisposable
 	{
 		/// <summary>
-		/// A simulated spectrometer whose raw spectra get one spike added at raw pixel 1100.
+		/// A simulated spectrometer whose raw spectra get spikes added from raw pixel 1100 on, 20 pixels apart.
 		/// </summary>
 		class SpikedSpectrometer : SimulatedSpectrometer
 		{
 			public float Spike;
+			public int SpikeCount = 1;
 
 			protected override SpectrometerStatus threadReadStatusAndData(out bool NewSpectrumAvailable, out bool CanSleep)
 			{
 				SpectrometerStatus status = base.threadReadStatusAndData(out NewSpectrumAvailable, out CanSleep);
-				if (NewSpectrumAvailable) lock (spectraQueue) spectraQueue.ToArray()[spectraQueue.Count - 1].Spectrum[1100] += Spike;
+				if (NewSpectrumAvailable) lock (spectraQueue)
+					for (int k = 0; k < SpikeCount; k++) spectraQueue.ToArray()[spectraQueue.Count - 1].Spectrum[1100 + 20 * k] += Spike;
 				return status;
 			}
 		}
@@ -112,6 +114,10 @@ namespace MelnoDex.Tests
 			SpectrumData removed = TestSetup.TakeSpectrum(spec);
 			Assert.Equal((removed.Spectrum[1067] + removed.Spectrum[1069]) / 2, removed.Spectrum[1068], 1);
 			Assert.True((removed.AppliedProcessingSteps & SpectrometerProcessing.RemoveTemporaryBadPixels) != 0);
+
+			// More than one spike per 50 pixels
+			spec.SpikeCount = 51;
+			Assert.Throws<InvalidOperationException>(() => TestSetup.TakeSpectrum(spec));
 		}
 
 		[Fact]

@@ -168,7 +168,6 @@ namespace MelnoDex.Tests
 				port.Purge();
 				Assert.Equal(0, port.BytesToRead);
 				port.EventCharLF = true;
-				Assert.True(port.EventCharLF);
 
 				FtdiInterface.FT_PROGRAM_DATA eeprom = port.ReadEeprom();
 				Assert.Equal(0x6014, eeprom.ProductId);

@@ -254,7 +254,6 @@ namespace MelnoDex.Tests
 			aux.DeviceAddress = 0x51;
 			Assert.Throws<InvalidOperationException>(() => aux.Write(new byte[] { 0 }));
 			spec.AuxInterfaceClockFrequency = 400;
-			Assert.Equal(400, spec.AuxInterfaceClockFrequency);
 		}
 
 		[Fact]

@@ -13,8 +13,8 @@ namespace MelnoDex.Tests
 	internal static class TestSetup
 	{
 		/// <summary>
-		/// Calibration files land in a fresh folder: LocalApplicationData follows XDG_DATA_HOME,
-		/// and Environment.GetFolderPath gives "" for a folder that does not exist.
+		/// Calibration files land in a fresh folder, removed when the run ends: LocalApplicationData
+		/// follows XDG_DATA_HOME, and Environment.GetFolderPath gives "" for a folder that does not exist.
 		/// </summary>
 		[ModuleInitializer]
 		internal static void PointDataHomeAtTempFolder()
@@ -22,6 +22,7 @@ namespace MelnoDex.Tests
 			string folder = Path.Combine(Path.GetTempPath(), "melnodex-tests-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(folder);
 			Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+			AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(folder, true);
 		}
 
 		/// <summary>
