@@ -83,21 +83,25 @@ namespace MelnoDex
         /// <summary>
         /// Synchronously reads one byte from the device.
         /// </summary>
+        /// <exception cref="MelnoDex.DeviceCommunicationException">No byte could be read.</exception>
         public virtual int ReadByte() {
 			byte[] buffer = new byte[1];
-			Read(buffer, 1);
+			if (Read(buffer, 1) != 1)
+				throw new DeviceCommunicationException("Failed to read from device.");
 			return (int)buffer[0];
 		}
 
         /// <summary>
         /// Synchronously reads one line of data (all data until the next CR/LF character) from the device
         /// </summary>
+        /// <exception cref="MelnoDex.DeviceCommunicationException">The line could not be read to its end.</exception>
         public virtual string ReadLine() {
 			byte[] buffer = new byte[1];
 			// 256 is only a starting capacity. The builder grows for longer lines.
 			System.Text.StringBuilder sb = new System.Text.StringBuilder(256);
 			while(true) {
-				Read(buffer, 1);
+				if (Read(buffer, 1) != 1)
+					throw new DeviceCommunicationException("Failed to read from device.");
 				// Only LF ends a line. A CR directly before it is dropped, so "abc\r\n" and
 				// "abc\n" both return "abc". A CR anywhere else stays in the text.
 				if(buffer[0] == '\n') {

@@ -201,8 +201,10 @@ namespace MelnoDex
                     float b = linearityCoefficients[1];
                     float c = linearityCoefficients[0] - correctedPower;
                     float root = b * b - 4 * a * c;
-                    // When there is no real root the result is 0. Of the two roots, the one within
-                    // 0 to maxUncorrectedPower is preferred.
+                    // A zero quadratic term is rejected as in the cubic branch. When there is no
+                    // real root the result is 0. Of the two roots, the one within 0 to
+                    // maxUncorrectedPower is preferred.
+                    if (a == 0) { throw new ArgumentException("Quadratic coefficient must not be 0."); }
                     if (root < 0) { return 0; }
                     // two solutions are possible to the qudratic equation, but only one results in a valid (i.e. non-negative) value
                     float x = (-b + (float)Math.Sqrt(root)) / (2 * a);
@@ -214,10 +216,10 @@ namespace MelnoDex
                     c = linearityCoefficients[1];
                     float d = linearityCoefficients[0] - correctedPower;
                     #region solution using Cardano's equations
-                    // The cubic branch rejects a zero leading term. It also throws when the
-                    // requested power equals the constant coefficient.
+                    // The cubic branch rejects a zero leading term. When the requested power
+                    // equals the constant coefficient, 0 is a root and is returned.
                     if (a == 0) { throw new ArgumentException("Cubic coefficient must not be 0."); }
-                    if (d == 0) { throw new ArgumentException("Constant coefficient must not be 0."); }
+                    if (d == 0) { return 0; }
                     // substitution
                     b /= a; c /= a; d /= a;
                     // substitution
@@ -300,9 +302,9 @@ namespace MelnoDex
         public void SaveUserCalibrationToFile(string Filename)
         {
             string message = "V1.0";
-            // The file is "V1.0" followed by one invariant-culture coefficient per line. A null
-            // coefficient array throws here.
-            for (int p = 0; p < linearityCoefficients.Length; p++)
+            // The file is "V1.0" followed by one invariant-culture coefficient per line. Without
+            // coefficients only "V1.0" is written, which loads as no correction.
+            for (int p = 0; linearityCoefficients != null && p < linearityCoefficients.Length; p++)
             {
                 message += Environment.NewLine + linearityCoefficients[p].ToString(System.Globalization.NumberFormatInfo.InvariantInfo);
             }

@@ -44,8 +44,8 @@ namespace MelnoDex
         /// <param name="Grating">Grating number, starts with index 1.</param>
 		public float MinWavelength(int Grating) {
 			// Grating numbers index the arrays directly, so each array needs at least numGratings
-			// + 1 entries. Numbers above numGratings or below 0 throw ArgumentException.
-			if(Grating > numGratings || Grating < 0) {
+			// + 1 entries. Numbers above numGratings or below 1 throw ArgumentException.
+			if(Grating > numGratings || Grating < 1) {
 				throw new ArgumentException("Invalid grating number.");
 			}
 			return minWavelength[Grating];
@@ -60,7 +60,7 @@ namespace MelnoDex
         /// <param name="Grating">Grating number, starts with index 1.</param>
 		public float MaxWavelength(int Grating) {
 			// This uses the same indexing and range check as MinWavelength.
-			if(Grating > numGratings || Grating < 0) {
+			if(Grating > numGratings || Grating < 1) {
 				throw new ArgumentException("Invalid grating number.");
 			}
 			return maxWavelength[Grating];
@@ -71,7 +71,7 @@ namespace MelnoDex
         /// <param name="Grating">Grating number, starts with index 1.</param>
 		public string GratingName(int Grating) {
 			// gratingName is indexed by grating number in the same way as the wavelength arrays.
-			if(Grating > numGratings || Grating < 0) {
+			if(Grating > numGratings || Grating < 1) {
 				throw new ArgumentException("Invalid grating number.");
 			}
 			return gratingName[Grating];

@@ -59,6 +59,42 @@ namespace MelnoDex.Tests
 			public override void Close() { }
 		}
 
+		/// <summary>
+		/// A connection that holds the given bytes; once they are used up, Read fails with -1 as its contract says.
+		/// </summary>
+		class ShortConnection : CommunicationInterface
+		{
+			readonly byte[] data;
+			int position, failedReads;
+			public ShortConnection(string text) { data = System.Text.Encoding.ASCII.GetBytes(text); }
+			public override int Read(byte[] buffer, int maxLength)
+			{
+				if (position + maxLength <= data.Length)
+				{
+					Array.Copy(data, position, buffer, 0, maxLength);
+					position += maxLength;
+					return maxLength;
+				}
+				// A caller that ignores the failure would go on reading for ever
+				if (++failedReads > 100) throw new TimeoutException("Read again after a failed read.");
+				return -1;
+			}
+			public override void Write(byte[] buffer, int length) { }
+			public override void Open() { isOpen = true; }
+			public override void Close() { isOpen = false; }
+			public override void Purge() { }
+		}
+
+		[Fact]
+		public void CommunicationInterfaceLinesAndBytesStopAtAFailedRead()
+		{
+			ShortConnection connection = new ShortConnection("abc\r\nd\re");
+			Assert.Equal("abc", connection.ReadLine());
+			Assert.Equal('d', connection.ReadByte());
+			Assert.Throws<DeviceCommunicationException>(() => connection.ReadLine());
+			Assert.Throws<DeviceCommunicationException>(() => connection.ReadByte());
+		}
+
 		[Fact]
 		public void DeviceIdentity()
 		{
@@ -92,7 +128,7 @@ namespace MelnoDex.Tests
 			Assert.Equal(3f, source.Corrected(3f));
 			Assert.Equal(3f, new TestLightSource(null, 10f).Uncorrected(3f));
 			Assert.Throws<ArgumentException>(() => new TestLightSource(new float[] { 1f, 1f, 1f, 0f }, 10f).Uncorrected(5f));
-			Assert.Throws<ArgumentException>(() => new TestLightSource(new float[] { 1f, 1f, 0f, 0.01f }, 10f).Uncorrected(1f));
+			Assert.Equal(0f, new TestLightSource(new float[] { 1f, 1f, 0f, 0.01f }, 10f).Uncorrected(1f));
 
 			string file = Path.Combine(Path.GetTempPath(), "melnodex-linearity-" + Guid.NewGuid().ToString("N") + ".dat");
 			try
