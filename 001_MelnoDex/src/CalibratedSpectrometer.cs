@@ -338,9 +338,9 @@ namespace MelnoDex
 				}
 				else
 				{
-					// Conversion to float
+					// Conversion to float, subtract offset
 					for (int n = 0; n < numRealPixels; n++)
-						data[n] = data[n] / averaging;
+						data[n] = data[n] / averaging - offset;
 				}
 
 				// Mirror data in order of wavelength
@@ -1568,8 +1568,13 @@ namespace MelnoDex
 					return expectedLength;
 				}
 
-				// Use structure cast to parse data
-				GCHandle handle = GCHandle.Alloc(bytedata, GCHandleType.Pinned);
+				// Use structure cast to parse data. Data shorter than the structure (no user data
+				// length, or cut short) is copied into a zero-filled buffer of its size first, so the
+				// cast never reads past its end; the size check below rejects data cut short.
+				byte[] header = bytedata;
+				if (header.Length < Marshal.SizeOf(typeof(CalibrationDataInterface)))
+					Array.Resize(ref header, Marshal.SizeOf(typeof(CalibrationDataInterface)));
+				GCHandle handle = GCHandle.Alloc(header, GCHandleType.Pinned);
 				CalibrationDataInterface ci =
 				   (CalibrationDataInterface)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(CalibrationDataInterface));
 				// The buffer is pinned only while the struct is copied out of it.

@@ -28,6 +28,14 @@ namespace MelnoDex.Tests
 			}
 		}
 
+		/// <summary>
+		/// A simulated spectrometer whose real pixels start at index 0, with its dark pixels after them.
+		/// </summary>
+		class TrailingDarkSpectrometer : SimulatedSpectrometer
+		{
+			public TrailingDarkSpectrometer() { firstRealPixel = 0; firstDarkPixel = 2537; }
+		}
+
 		readonly SpikedSpectrometer spec = new SpikedSpectrometer();
 
 		public CalibratedProcessingTests()
@@ -61,6 +69,13 @@ namespace MelnoDex.Tests
 			spec.RawData = false;
 			Assert.Equal(Offset, spec.ProcessingSteps);
 			Assert.Equal(2500, spec.PixelCount);
+
+			// The offset is subtracted when no dark pixels lead the real ones
+			TrailingDarkSpectrometer trailing = new TrailingDarkSpectrometer();
+			trailing.Open();
+			trailing.ProcessingSteps = Offset;
+			Assert.InRange(TestSetup.Mean(TestSetup.TakeSpectrum(trailing).Spectrum, 1900, 2300), -100, 60);
+			trailing.Close();
 		}
 
 		[Fact]
