@@ -291,8 +291,10 @@ namespace MelnoDex {
         /// <param name="Value">Requested status value.</param>
         protected void SetStatus(SpectrometerStatus Value) {
             // Requesting the current status returns at once, so Close on a closed device does
-            // nothing. Any other request on a closed device throws.
-            if (Value != this.status) {
+            // nothing, but a new exposure restarts a running one in the same mode. Any other
+            // request on a closed device throws.
+            if (Value != this.status || Value == SpectrometerStatus.TakingSpectrum ||
+                    Value == SpectrometerStatus.WaitingForTrigger) {
                 if (this.status == SpectrometerStatus.Closed)
                     throw new InvalidOperationException("Exposure thread is already closed.");
                 statusChangeRequest = Value;
@@ -401,8 +403,10 @@ namespace MelnoDex {
                     // GetSpectrumData rethrows it from then on.
                     exposureThreadException = ex;
                     status = SpectrometerStatus.Error;
+                    // A handler that throws again here would end the process; the first
+                    // exception is kept for GetSpectrumData.
                     if (mainContext == null)
-                        OnExposureFinished(null);
+                        try { OnExposureFinished(null); } catch (Exception) { }
                     else
                         ((SynchronizationContext) mainContext).Post(new SendOrPostCallback(OnExposureFinished), mainContext);
                     // If the failure happened while a request was being applied, the waiting
@@ -432,7 +436,8 @@ namespace MelnoDex {
         /// read and buffered. <see cref="AvailableSpectra"/> will decrease by one.</remarks>
         public override SpectrumData GetSpectrumData() {
             // In Error state the stored exception is rethrown and the queue is left untouched.
-            if (Status == SpectrometerStatus.Error) throw exposureThreadException;
+            if (Status == SpectrometerStatus.Error)
+                throw exposureThreadException ?? new InvalidOperationException("The spectrometer reported an error.");
             lock (spectraQueue) {
                 if (spectraQueue.Count == 0)
                     throw new InvalidOperationException("No data to read.");

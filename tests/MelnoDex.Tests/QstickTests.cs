@@ -59,6 +59,12 @@ namespace MelnoDex.Tests
 			int peak = Array.IndexOf(single.Spectrum, single.Spectrum.Max());
 			Assert.InRange(Array.IndexOf(started.Spectrum, started.Spectrum.Max()), peak - 3, peak + 3);
 			Assert.InRange(started.Spectrum.Max() / single.Spectrum.Max(), 0.9, 1.1);
+
+			// Starting again restarts the running exposure with the settings of that moment
+			spec.Averaging = 1;
+			spec.StartExposure();
+			spec.Averaging = 4;
+			Assert.Equal(4, TestSetup.TakeSpectrum(spec).Averaging);
 		}
 
 		[Fact]

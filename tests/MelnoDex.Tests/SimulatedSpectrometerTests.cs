@@ -87,6 +87,18 @@ namespace MelnoDex.Tests
 		}
 
 		[Fact]
+		public void HandlerExceptionPutsTheDeviceInErrorWithSpectraQueued()
+		{
+			spec.ExposureTime = 0.01f;
+			spec.StartExposure(-1);
+			TestSetup.WaitFor(() => spec.AvailableSpectra >= 2);
+			InvalidOperationException failure = new InvalidOperationException("Handler failed.");
+			spec.ExposureFinished += (s, e) => throw failure;
+			TestSetup.WaitFor(() => spec.Status == SpectrometerStatus.Error);
+			Assert.Same(failure, Assert.Throws<InvalidOperationException>(() => spec.GetSpectrumData()));
+		}
+
+		[Fact]
 		public void AutoExposureMovesTowardTargetLoadLevel()
 		{
 			spec.ExposureTime = 0.1f;
