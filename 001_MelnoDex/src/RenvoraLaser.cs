@@ -170,10 +170,11 @@ namespace MelnoDex
 
 				// Any failure from here on, including a firmware that is too old, falls into the
 				// catch below. That closes the port and rethrows, so a failed Open never leaves
-				// the object marked open.
+				// the object marked open. Close does nothing before isOpen is set, so a failed
+				// first exchange closes the port itself.
 				ReadDeviceProperties();
 			}
-			catch { Close(); throw; }
+			catch { if (!isOpen) { port.Close(); } Close(); throw; }
 		}
 		#endregion
 

@@ -132,6 +132,29 @@ namespace MelnoDex.Tests
 			Assert.Equal("laser head temperature too high, fatal internal error E17", new FailedLaser().OperationErrorString);
 		}
 
+		/// <summary>
+		/// The laser's port, with a device that never answers.
+		/// </summary>
+		class SilentPort : FtdiInterface
+		{
+			public SilentPort(string serialNo) : base(serialNo) { }
+			public override string ReadLine() => throw new DeviceCommunicationException("Timeout while reading from FTDI device.");
+		}
+
+		class SilentLaser : RenvoraLaser
+		{
+			public SilentLaser(string ftdiSerialNo) : base(ftdiSerialNo, "NovaPro") { port = new SilentPort(ftdiSerialNo); }
+			public CommunicationInterface Port => port;
+		}
+
+		[Fact]
+		public void OpenClosesThePortWhenTheDeviceDoesNotAnswer()
+		{
+			SilentLaser silent = new SilentLaser(RenvoraLaser.SearchDevices()[0].FtdiSerialNo);
+			Assert.Throws<DeviceCommunicationException>(() => silent.Open());
+			Assert.False(silent.Port.IsOpen);
+		}
+
 		[Fact]
 		public void BootloaderAndRemoval()
 		{
