@@ -159,7 +159,9 @@ namespace MelnoDex
             cnt_ = (cnt_ / 2) - 1;
             addr = addr + 1;
             int endAddress;
-            endAddress = (addr + cnt_);
+            // A string never reaches the checksum word 0x7F, so an erased length byte of 0xFF
+            // stops there instead of reading past the image.
+            endAddress = Math.Min(addr + cnt_, 0x7F);
             for (int cnt = addr; cnt < endAddress; cnt += 1)
             {
                 value += (char)(dataRead[cnt]);

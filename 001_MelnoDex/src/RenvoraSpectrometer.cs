@@ -1738,10 +1738,13 @@ namespace MelnoDex
                 set
                 {
                     // The field changes only after the device has acknowledged the new frequency.
-                    string cmdString = "IM=" + value;
-                    ftdi.WriteLine(cmdString);
-                    this.ReadResult(cmdString);
-                    clockFrequency = value;
+                    lock (ftdi)
+                    {
+                        string cmdString = "IM=" + value;
+                        ftdi.WriteLine(cmdString);
+                        this.ReadResult(cmdString);
+                        clockFrequency = value;
+                    }
                 }
             }
 

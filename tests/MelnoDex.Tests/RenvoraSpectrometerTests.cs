@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using MelnoDex;
 using Xunit;
 
@@ -238,10 +239,21 @@ namespace MelnoDex.Tests
 			Assert.InRange(TestSetup.Mean(data.Spectrum, 0, 100), -30, 30);
 		}
 
+		/// <summary>
+		/// Shows the link that the spectrometer's commands lock.
+		/// </summary>
+		class LinkSpectrometer : RenvoraSpectrometer
+		{
+			public LinkSpectrometer(string devicePath) : base(devicePath) { }
+			public object Link => ftdi;
+		}
+
 		[Fact]
 		public void AuxInterfaceReachesTheI2CPeripheral()
 		{
-			OpenFirst();
+			LinkSpectrometer spec = new LinkSpectrometer(WinUsbInterface.GetUsbDevicePaths(null, RenvoraSpectrometer.InterfaceClassGuid)[0]);
+			this.spec = spec;
+			spec.Open();
 			Assert.True(spec.AuxInterfaceSearch(0x50));
 			Assert.False(spec.AuxInterfaceSearch(0x51));
 			CommunicationInterface aux = spec.AuxInterface;
@@ -253,7 +265,15 @@ namespace MelnoDex.Tests
 			Assert.Equal(new byte[] { 0xA1, 0x0A, 0x12 }, read);
 			aux.DeviceAddress = 0x51;
 			Assert.Throws<InvalidOperationException>(() => aux.Write(new byte[] { 0 }));
+
+			// The clock setting waits while another command holds the link
+			DateTime released = DateTime.MaxValue;
+			ManualResetEventSlim holding = new ManualResetEventSlim();
+			Thread holder = new Thread(() => { lock (spec.Link) { holding.Set(); Thread.Sleep(200); released = DateTime.Now; } });
+			holder.Start();
+			holding.Wait();
 			spec.AuxInterfaceClockFrequency = 400;
+			Assert.True(DateTime.Now >= released);
 		}
 
 		[Fact]
@@ -286,9 +306,10 @@ namespace MelnoDex.Tests
 				Assert.Throws<ArgumentException>(() => bridge.WriteEeprom(eeprom));
 				eeprom.Description = "Qmini2";
 
-				// An erased image (all words 0xFFFF) has no string descriptors to read
+				// An erased image (all words 0xFFFF) reads as invalid
 				bridge.EraseEeprom();
-				Assert.ThrowsAny<Exception>(() => bridge.ReadEeprom(again));
+				bridge.ReadEeprom(again);
+				Assert.False(again.DataValid);
 				bridge.WriteEeprom(eeprom);
 				bridge.ReadEeprom(again);
 				Assert.True(again.DataValid);
