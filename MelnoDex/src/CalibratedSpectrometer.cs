@@ -224,7 +224,7 @@ namespace MelnoDex
 				{
 					// A saved value of zero means nothing was stored, and the current steps are
 					// kept.
-					if ((int)previousProcessing != 0)
+					if (previousProcessing != 0)
 						ProcessingSteps = previousProcessing;
 					previousProcessing = 0;
 				}

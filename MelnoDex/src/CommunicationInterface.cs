@@ -88,7 +88,7 @@ namespace MelnoDex
 			byte[] buffer = new byte[1];
 			if (Read(buffer, 1) != 1)
 				throw new DeviceCommunicationException("Failed to read from device.");
-			return (int)buffer[0];
+			return buffer[0];
 		}
 
         /// <summary>

@@ -132,9 +132,9 @@ namespace MelnoDex
             if (((dataRead[0x04]) & ~0xFFE0) != 0) DataValid = false;
             if (((dataRead[0x06]) & 0xF0F0) != 0) DataValid = false;
             if (((dataRead[0x0E]) & 0xFF00) != 0) DataValid = false;
-            if (((EEPROM_Type != ((int)'V'))) && ((EEPROM_Type != ((int)'f')))) DataValid = false;
+            if (EEPROM_Type != 'V' && EEPROM_Type != 'f') DataValid = false;
 
-            if (((dataRead[0x45]) != ((int)'H'))) DataValid = false;
+            if (dataRead[0x45] != 'H') DataValid = false;
             // Words 0x10 to 0x4F must be zero except 0x45, which holds 'H'. When the type is 0x46
             // the strings fall in this range and make the image count as invalid.
             for (int cnt = 0x10; cnt < 0x50; cnt += 1)
@@ -272,7 +272,7 @@ namespace MelnoDex
             DataToWrite[0x0E] = tempUint16c;
             DataToWrite[0x0F] = (UInt16)EEPROM_Type;
             // Sets the marker word that DeserializeEepromData checks for validity.
-            DataToWrite[0x45] = (UInt16)'H';
+            DataToWrite[0x45] = 'H';
             // The checksum must be computed last, after every other word is final.
             DataToWrite[0x7F] = CalculateChecksum(DataToWrite);
             return DataToWrite;
@@ -308,7 +308,7 @@ namespace MelnoDex
             dataToWrite[pointer] = (ushort)(((byte)local_addr << 8) | ((byte)addrs * 2));
             char[] charValues;
             charValues = s.ToCharArray();
-            dataToWrite[addrs++] = (ushort)((int)local_addr | 0x0300);
+            dataToWrite[addrs++] = (ushort)(local_addr | 0x0300);
             local_addr = local_addr - 2;
             local_addr = local_addr / 2;
             while (char_cnt < local_addr)

@@ -516,11 +516,11 @@ namespace MelnoDex
                 {
                     value.Append((char)c);
                 }
-                else if (c == (int)'\r')
+                else if (c == '\r')
                 {
                     value.Append("\\r");
                 }
-                else if (c == (int)'\n')
+                else if (c == '\n')
                 {
                     value.Append("\\n");
                 }

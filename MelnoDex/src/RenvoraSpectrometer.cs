@@ -627,7 +627,7 @@ namespace MelnoDex
             // kΩ reference. For example, adval 465 gives 1.5 V, R = 10 kΩ and 25 °C. At adval 930
             // (3 V) the divider denominator reaches zero, and above it the resistance is negative,
             // so the result is no longer a finite temperature.
-            float volt = (float)(((double)adval / 1023.0) * 3.3);
+            float volt = (float)(adval / 1023.0 * 3.3);
 
             // compute resistance (calculate divider equation for R (NTC))
             float thermistorResistance = (float)(10000 * volt / (3 - volt));
@@ -849,7 +849,7 @@ namespace MelnoDex
                             // minimum. For example, max 30000, min 1000 and maxCcdValue 65535 give
                             // 29000 / 64535 ≈ 0.45.
                             data.LoadLevel = (float)(threadMaxLevel - threadMinLevel) /
-                                ((float)maxCcdValue - (float)threadMinLevel);
+                                (maxCcdValue - threadMinLevel);
                             data.Temperature = Temperature;
                             // The old protocol has no device time stamp. The time is back-dated
                             // from the moment of reading by exposure time × averaging.
@@ -930,7 +930,7 @@ namespace MelnoDex
                     data.Averaging = threadAveraging;
                     data.SaturationValue = maxCcdValue;
                     data.LoadLevel = (float)(threadMaxLevel - threadMinLevel) /
-                        ((float)maxCcdValue - (float)threadMinLevel);
+                        (maxCcdValue - threadMinLevel);
                     data.Temperature = CalcTemperature(BitConverter.ToInt32(threadReadBuffer, 16));
                     data.BufferCount = BitConverter.ToInt32(threadReadBuffer, 4);
                     lock (spectraQueue)
@@ -1656,7 +1656,7 @@ namespace MelnoDex
                     // The 7-bit address is shifted left with the read bit set. For example,
                     // address 0x48 reading 2 bytes sends "IT=s9102p". The reply is hex, two
                     // characters per byte.
-                    uint deviceAddressWithReadbitInBinary = (((uint)DeviceAddress << 1) + 1);
+                    uint deviceAddressWithReadbitInBinary = ((DeviceAddress << 1) + 1);
                     string cmdString = "IT=s" + deviceAddressWithReadbitInBinary.ToString("X2") + maxLength.ToString("X2") + "p";
                     ftdi.WriteLine(cmdString);
                     auxInterfaceReply = this.ReadResult(cmdString);
@@ -1688,7 +1688,7 @@ namespace MelnoDex
                     // The write bit is 0. The length is clamped to the buffer size and the bytes
                     // are sent as hex with no separators. For example, address 0x48 with bytes 01
                     // A0 sends "IT=s9001A0p".
-                    uint deviceAddressWithWritebitInBinary = ((uint)DeviceAddress << 1);
+                    uint deviceAddressWithWritebitInBinary = (DeviceAddress << 1);
                     string message = BitConverter.ToString(buffer, 0, Math.Max(0, Math.Min(length, buffer.Length))).Replace("-", String.Empty);
                     string cmdString = "IT=s" + deviceAddressWithWritebitInBinary.ToString("X2") + message + "p";
                     ftdi.WriteLine(cmdString);

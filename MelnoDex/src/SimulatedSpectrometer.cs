@@ -330,7 +330,7 @@ namespace MelnoDex {
                                 v += (v - 10000) * (50000 - v) * (v - 30000) * 4e-11;
                                 // Read noise with a standard deviation of 32 counts, taken from
                                 // the second normal value.
-                                v += xx * Math.Cos(yy) * (float) 32;
+                                v += xx * Math.Cos(yy) * 32;
                                 int z;
                                 // Clamped to the 16-bit range 0 to 65535.
                                 if (v > 65535) z = 65535;
