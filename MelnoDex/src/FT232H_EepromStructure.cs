@@ -108,10 +108,8 @@ namespace MelnoDex
             C8 = (FT232H_CBUS)( dataRead[0x0E] & 0x000F);
             C9 = (FT232H_CBUS)((dataRead[0x0E] & 0x00F0) >> 4);
 
-            int addr;
-            addr = 0;
-            int valueAddr;
-            valueAddr = 80;
+            int addr = 0;
+            int valueAddr = 80;
             // When the type word is 0x46 the strings start at word 16 instead of 80, and this must
             // match the start used in SerializeEepromData.
             EEPROM_Type = dataRead[0x0f];
@@ -152,16 +150,12 @@ namespace MelnoDex
         /// </summary>
         private string GetStringDescriptor(int addr, UInt16[] dataRead, ref int endAddr)
         {
-            string value;
-            value = "";
-            int cnt_;
-            cnt_ = (dataRead[addr] & 0xFF);
-            cnt_ = (cnt_ / 2) - 1;
-            addr = addr + 1;
-            int endAddress;
+            string value = "";
+            int charCount = (dataRead[addr] & 0xFF) / 2 - 1;
+            addr++;
             // A string never reaches the checksum word 0x7F, so an erased length byte of 0xFF
             // stops there instead of reading past the image.
-            endAddress = Math.Min(addr + cnt_, 0x7F);
+            int endAddress = Math.Min(addr + charCount, 0x7F);
             for (int cnt = addr; cnt < endAddress; cnt += 1)
             {
                 value += (char)(dataRead[cnt]);
@@ -191,16 +185,10 @@ namespace MelnoDex
                 throw new Exception("Maximum bus power must not exceed 500 mA.");
             }
             
-            UInt16[] DataToWrite;
-            DataToWrite = new UInt16[128];
-            UInt16 tempUint16 = 0;
-            UInt16 tempUint16a = 0;
-            UInt16 tempUint16b = 0;
-            UInt16 tempUint16c = 0;
-            UInt16 tempUint16d = 0;
-            
+            UInt16[] DataToWrite = new UInt16[128];
+
             // Bit layout of word 0x00 mirrors DeserializeEepromData.
-            tempUint16 = (UInt16)(((UInt16)OperationMode & 0x000F));
+            UInt16 tempUint16 = (UInt16)(OperationMode & 0x000F);
             if (VCP) tempUint16 |= 0x0010;
             if (FT1248_ClockPolarity) tempUint16 |= 0x0100;
             if (FT1248_BORD) tempUint16 |= 0x0200;
@@ -236,8 +224,7 @@ namespace MelnoDex
             if (PortC_Slew) tempUint16 |= 0x0400;
             if (PortC_Schmitt) tempUint16 |= 0x0800;
             DataToWrite[0x06] = tempUint16;
-            int addr;
-            addr = 80;
+            int addr = 80;
             if (EEPROM_Type == 0x46)
             {
                 addr = 16;
@@ -254,19 +241,19 @@ namespace MelnoDex
             }
             DataToWrite[0x0A] = 0;
             DataToWrite[0x0B] = 0;
-            tempUint16a = 0;
+            UInt16 tempUint16a = 0;
             tempUint16a = (ushort)(((UInt16)C0 & 0x000F) | tempUint16a);
             tempUint16a = (ushort)((((UInt16)C1 & 0x000F) << 4) | tempUint16a);
             tempUint16a = (ushort)((((UInt16)C2 & 0x000F) << 8) | tempUint16a);
             tempUint16a = (ushort)((((UInt16)C3 & 0x000F) << 12) | tempUint16a);
             DataToWrite[0x0C] = tempUint16a;
-            tempUint16b = 0;
+            UInt16 tempUint16b = 0;
             tempUint16b = (ushort)(((UInt16)C4 & 0x000F) | tempUint16b);
             tempUint16b = (ushort)((((UInt16)C5 & 0x000F) << 4) | tempUint16b);
             tempUint16b = (ushort)((((UInt16)C6 & 0x000F) << 8) | tempUint16b);
             tempUint16b = (ushort)((((UInt16)C7 & 0x000F) << 12) | tempUint16b);
             DataToWrite[0x0D] = tempUint16b;
-            tempUint16c = 0;
+            UInt16 tempUint16c = 0;
             tempUint16c = (ushort)(((UInt16)C8 & 0x000F) | tempUint16c);
             tempUint16c = (ushort)((((UInt16)C9 & 0x000F) << 4) | tempUint16c);
             DataToWrite[0x0E] = tempUint16c;
@@ -283,16 +270,10 @@ namespace MelnoDex
         /// </summary>
         private void SetUSBConfig(ref UInt16 dataToWrite)
         {
-            UInt16 tempUint16;
-            UInt16 tempUint16a;
-            tempUint16 = 0;
-            tempUint16a = 0;
-            tempUint16a |= 0x0080;
-            if (RemoteWakeup) tempUint16a |= 0x0020;
-            if (SelfPowered) tempUint16a |= 0x0040;
-            tempUint16 = (ushort)((ushort)(Convert.ToUInt16(MaxPower) / 2) << 8);
-            tempUint16 = (ushort)(tempUint16 | tempUint16a);
-            dataToWrite = tempUint16;
+            UInt16 attributes = 0x0080;
+            if (RemoteWakeup) attributes |= 0x0020;
+            if (SelfPowered) attributes |= 0x0040;
+            dataToWrite = (ushort)((MaxPower / 2) << 8 | attributes);
         }
 
         /// <summary>
@@ -301,22 +282,15 @@ namespace MelnoDex
         /// </summary>
         private void SetStringDescriptor(string s, ref UInt16[] dataToWrite, ref int addrs, int pointer)
         {
-            int char_cnt;
-            char_cnt = 0;
-            int local_addr;
-            local_addr = s.Length * 2 + 2;
-            dataToWrite[pointer] = (ushort)(((byte)local_addr << 8) | ((byte)addrs * 2));
-            char[] charValues;
-            charValues = s.ToCharArray();
-            dataToWrite[addrs++] = (ushort)(local_addr | 0x0300);
-            local_addr = local_addr - 2;
-            local_addr = local_addr / 2;
-            while (char_cnt < local_addr)
+            int charIndex = 0;
+            int length = s.Length * 2 + 2;
+            dataToWrite[pointer] = (ushort)(((byte)length << 8) | ((byte)addrs * 2));
+            char[] charValues = s.ToCharArray();
+            dataToWrite[addrs++] = (ushort)(length | 0x0300);
+            while (charIndex < s.Length)
             {
-                dataToWrite[addrs++] = charValues[char_cnt];
-                int tempvar;
-                tempvar = char_cnt + 1;
-                char_cnt = tempvar;
+                dataToWrite[addrs++] = charValues[charIndex];
+                charIndex++;
             }
         }
 
@@ -326,14 +300,11 @@ namespace MelnoDex
         /// </summary>
         private UInt16 CalculateChecksum(UInt16[] Data)
         {
-            UInt16 tempUint16;
-            UInt16 chksum;
-            int cnt;
-            chksum = 0xAAAA;
-            cnt = 0;
+            UInt16 chksum = 0xAAAA;
+            int cnt = 0;
             do
             {
-                tempUint16 = (UInt16)(Data[cnt] ^ chksum);
+                UInt16 tempUint16 = (UInt16)(Data[cnt] ^ chksum);
                 chksum = (UInt16)(tempUint16 << 1 | tempUint16 >> 15);
                 cnt += 1;
             } while ((cnt <= 126));

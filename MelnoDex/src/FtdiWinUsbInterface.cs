@@ -238,8 +238,7 @@ namespace MelnoDex
         }
         private void ControlTransfer(byte RequestType, byte Request, UInt16 Value, UInt16 Index)
         {
-            Win32.WINUSB_SETUP_PACKET packet;
-            packet = new Win32.WINUSB_SETUP_PACKET();
+            Win32.WINUSB_SETUP_PACKET packet = new Win32.WINUSB_SETUP_PACKET();
             packet.RequestType = RequestType;
             packet.Request = Request;
             packet.Value = Value;
@@ -252,8 +251,7 @@ namespace MelnoDex
         }
         private byte[] ControlTransfer(byte RequestType, byte Request, UInt16 Value, UInt16 Index, UInt16 Length)
         {
-            Win32.WINUSB_SETUP_PACKET packet;
-            packet = new Win32.WINUSB_SETUP_PACKET();
+            Win32.WINUSB_SETUP_PACKET packet = new Win32.WINUSB_SETUP_PACKET();
             packet.RequestType = RequestType;
             packet.Request = Request;
             packet.Value = Value;
@@ -506,8 +504,7 @@ namespace MelnoDex
         /// </summary>
         private string bufferToString(byte[] buffer, int count)
         {
-            StringBuilder value;
-            value = new StringBuilder(16);
+            StringBuilder value = new StringBuilder(16);
             if (count > 32) count = 32;
             for (int i = 0; i < count; ++i)
             {
