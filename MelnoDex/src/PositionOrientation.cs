@@ -1,5 +1,3 @@
-using System;
-
 namespace MelnoDex
 {
     /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 using System.IO.Ports;
 using System.Threading;
 using System.Globalization;
