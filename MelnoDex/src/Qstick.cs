@@ -121,7 +121,7 @@ namespace MelnoDex
 		public override void Open()
 		{
 			// All framing assumes 64-byte USB packets.
-			if (usb.PacketSize != 64) throw new DeviceCommunicationException("Invalid packet size");
+			if (usb.PacketSize != frameSize) throw new DeviceCommunicationException("Invalid packet size");
 
 			// Closing first lets Open also be used to reconnect, and the old session gets a Bye.
 			Close();
